@@ -144,7 +144,7 @@ public sealed class SaveIpAccessPolicy
         if (unknown is not null)
         {
             return IpAccessFailures.From(
-                new EntryProblem(EntryProblemKind.UnknownCountry, unknown)
+                new EntryProblem(EntryProblemKind.NotACountry, unknown)
                 {
                     SuggestedCountry = IpCountries.SuggestionFor(unknown),
                 },
@@ -178,8 +178,8 @@ public sealed class SaveIpAccessPolicy
     private static string? FieldOf(EntryProblem problem) => problem.Kind switch
     {
         EntryProblemKind.NoPolicy => null,
-        EntryProblemKind.UnknownCountry => nameof(IpAccessPolicy.AllowedCountries),
-        EntryProblemKind.NotAPath => nameof(IpAccessPolicy.PathAddresses),
+        EntryProblemKind.NotACountry => nameof(IpAccessPolicy.AllowedCountries),
+        EntryProblemKind.UnknownPath => nameof(IpAccessPolicy.PathAddresses),
         _ => problem.Path is null ? nameof(IpAccessPolicy.AllowedAddresses) : nameof(IpAccessPolicy.PathAddresses),
     };
 
