@@ -62,18 +62,22 @@ public sealed class IpAccessAdministration(IOptions<IpAccessOptions> options, Ip
                                ? person
                                : people.GetValueOrDefault(name);
 
-        Verdict verdict = own is { OnlyFromTheseAddresses: true } && !IpAccessRules.Matches(address, own.Entries)
-                          ? Verdict.PersonNotAllowed
-                          : path is not null && policy.PathAddresses.TryGetValue(path, out List<IpEntry>? onPath) && onPath.Count > 0 && !IpAccessRules.Matches(address, onPath)
-                          ? Verdict.PathNotAllowed
-                          : policy.AllowedAddresses.Count == 0 && policy.AllowedCountries.Count == 0
-                            || IpAccessRules.Matches(address, policy.AllowedAddresses)
-                            || (own is not null && IpAccessRules.Matches(address, own.Entries))
-                            || policy.AllowedCountries.Contains(lists.Lookup(address).Country, StringComparer.OrdinalIgnoreCase)
-                          ? Verdict.Allow
-                          : Verdict.NotAllowed;
+        if (own is { OnlyFromTheseAddresses: true } && !IpAccessRules.Matches(address, own.Entries))
+        {
+            return Task.FromResult(Verdict.PersonNotAllowed);
+        }
 
-        return Task.FromResult(verdict);
+        if (path is not null && policy.PathAddresses.TryGetValue(path, out List<IpEntry>? onPath) && onPath.Count > 0 && !IpAccessRules.Matches(address, onPath))
+        {
+            return Task.FromResult(Verdict.PathNotAllowed);
+        }
+
+        bool allowed = policy.AllowedAddresses.Count == 0 && policy.AllowedCountries.Count == 0
+                       || IpAccessRules.Matches(address, policy.AllowedAddresses)
+                       || (own is not null && IpAccessRules.Matches(address, own.Entries))
+                       || policy.AllowedCountries.Contains(lists.Lookup(address).Country, StringComparer.OrdinalIgnoreCase);
+
+        return Task.FromResult(allowed ? Verdict.Allow : Verdict.NotAllowed);
     }
 
     /// <summary>Copies of people's lists, ordered by name.</summary>

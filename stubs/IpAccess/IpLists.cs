@@ -81,12 +81,13 @@ public sealed class IpLists(IOptions<IpAccessOptions> options, IEnumerable<IIpAc
         }
 
         state = state with { Failure = failure };
+        bool outOfDate = state.DownloadedAt is not { } at || now - at > OutOfDateAfter;
 
         foreach (IIpAccessObserver observer in observers)
         {
             observer.ListUpdateFailed(IpListKind.Countries, failure);
 
-            if (state.DownloadedAt is not { } at || now - at > OutOfDateAfter)
+            if (outOfDate)
             {
                 observer.ListOutOfDate(IpListKind.Countries, state.DownloadedAt);
             }
