@@ -10,8 +10,8 @@ using Misadex.IpAccess;
 /// These are the values a <see cref="Application.Results.ResultError"/>'s code is allowed to
 /// be, and the strings a REFERENCE's addresses page matches a refusal against. They are the
 /// string form of <see cref="EntryProblemKind"/> and of the other two refusals' causes, kept
-/// in one place, so the application layer's answers and the REFERENCE's page agree (as
-/// workflow §4.2.6 requires). They begin "IpAccess." because an error code says who reports
+/// in one place, so the application layer's answers and the REFERENCE's page agree.
+/// They begin "IpAccess." because an error code says who reports
 /// it (documentation/REST.md, "An error reports its own code").
 /// </para>
 /// </remarks>

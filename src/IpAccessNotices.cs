@@ -4,7 +4,7 @@ using Misadex.Application.Notices;
 using Misadex.IpAccess;
 
 /// <summary>
-/// The operator's name for what Misadex.IpAccess reports as it works (workflow §4.2.6).
+/// The operator's name for what Misadex.IpAccess reports as it works.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -9,7 +9,7 @@ using Misadex.Application.Security;
 /// <para>
 /// Misadex.Application.Security has no permission to administer a list, and no page that reads
 /// the access log: a host's permissions describe that host's operations, and adding to that
-/// model belongs to a change at that level (the workflow's non-goals). So these two are what
+/// model belongs to a change at that level. So these two are what
 /// the host supplies to the registration, each a permission it already models, and the code
 /// a caller refused either of them receives.
 /// </para>

@@ -16,7 +16,7 @@ public static class IpAccessServices
    /// <para>
    /// The host supplies the registration's decision: the permission that may administer a
    /// list, and the one that may read the log. Neither exists in Misadex.Application.Security, and
-   /// adding one to that model belongs to a change at that level (the workflow's non-goals).
+   /// adding one to that model belongs to a change at that level.
    /// </para>
    /// </remarks>
    public static IServiceCollection AddMisadexIpAccess(this IServiceCollection services, Permission mayAdminister, Permission mayReadAccessLog, string notPermittedCode)

@@ -51,7 +51,7 @@ internal static class TheCaller
    }
 
    /// <summary>
-   /// The refusal that would lock the caller out of Misadex.IpAccess itself (workflow §4.3.7), if
+   /// The refusal that would lock the caller out of Misadex.IpAccess itself, if
    /// the change being made would, or null where it would not.
    /// </summary>
    internal static async Task<ResultError?> LockoutAsync(IpAccessAdministration administration, ClaimsPrincipal signIn, IPAddress? address, IpAccessPolicy? policy, PersonAddresses? person, string? path, CancellationToken cancellationToken)
