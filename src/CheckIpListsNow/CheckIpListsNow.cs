@@ -46,7 +46,7 @@ public sealed class CheckIpListsNow(
             return await RefusedAsync(
                     subject,
                     ResultError.BusinessRule(
-                            "IpAccess.ListsNotDownloaded",
+                            IpAccessFailures.ListsNotDownloaded,
                             "Downloading the IP lists is switched off (IpAccess:Lists:Download)."),
                     cancellationToken);
         }

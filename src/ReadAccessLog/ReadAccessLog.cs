@@ -80,7 +80,7 @@ public sealed class ReadAccessLog(
     private static ResultError? OutOfRange(int value, int max, string field) =>
             value is < 1 || value > max
            ? ResultError.Validation(
-                   "IpAccess.OutOfRange",
+                   IpAccessFailures.OutOfRange,
                    $"{field} is {value}; it is from 1 to {max}.",
                    field: field,
                    parameters: new Dictionary<string, object?>

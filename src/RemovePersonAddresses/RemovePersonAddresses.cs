@@ -72,7 +72,7 @@ public sealed class RemovePersonAddresses
         {
             return await RefusedAsync(
                 subject,
-                ResultError.Validation("IpAccess.PersonRequired", "No person is given whose addresses to remove.", "Person"),
+                ResultError.Validation(IpAccessFailures.PersonRequired, "No person is given whose addresses to remove.", "Person"),
                 cancellationToken);
         }
 
@@ -82,7 +82,7 @@ public sealed class RemovePersonAddresses
         {
             return await RefusedAsync(
                 subject,
-                ResultError.NotFound("IpAccess.NotKept", $"No addresses are kept for '{person}'.", new Dictionary<string, object?>
+                ResultError.NotFound(IpAccessFailures.NotKept, $"No addresses are kept for '{person}'.", new Dictionary<string, object?>
                 {
                     ["person"] = person,
                 }),
