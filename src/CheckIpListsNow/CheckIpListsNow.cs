@@ -25,7 +25,7 @@ public sealed class CheckIpListsNow(
 
     public async Task<Result<CheckIpListsNowOutput>> ExecuteAsync(CancellationToken cancellationToken = default)
     {
-        AuditSubject subject = AuditSubject.OfSet("IpList");
+        AuditSubject subject = AuditSubject.OfSet(IpAccessSubject.Lists);
 
         // Permission is checked first, so an unpermitted caller is refused even when downloading
         // is off.

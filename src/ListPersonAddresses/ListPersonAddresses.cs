@@ -27,7 +27,7 @@ public sealed class ListPersonAddresses(
     public async Task<Result<ListPersonAddressesOutput>> ExecuteAsync(CancellationToken cancellationToken = default)
     {
         // The subject names the whole set, not a person, so one entry covers the full listing.
-        var subject = AuditSubject.OfSet("PersonAddresses");
+        var subject = AuditSubject.OfSet(IpAccessSubject.PersonAddresses);
 
         // This asks the administer permission, not the access-log one, because the listing
         // discloses home addresses.

@@ -28,7 +28,7 @@ public sealed class ReadAccessLog(
         // errors instead.
         ArgumentNullException.ThrowIfNull(input);
 
-        AuditSubject subject = AuditSubject.OfSet("IpAccessLog");
+        AuditSubject subject = AuditSubject.OfSet(IpAccessSubject.AccessLog);
 
         // Permission is checked before the input is validated, so a caller without it learns
         // nothing about the limits.

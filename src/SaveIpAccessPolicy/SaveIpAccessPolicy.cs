@@ -54,7 +54,7 @@ public sealed class SaveIpAccessPolicy
         ArgumentNullException.ThrowIfNull(input);
         ArgumentNullException.ThrowIfNull(input.Policy);
 
-        var subject = AuditSubject.Of("IpAccessPolicy", "policy");
+        var subject = AuditSubject.Of(IpAccessSubject.Policy, IpAccessSubject.ThePolicy);
 
         if (!_currentUser.HasPermission(_registration.MayAdminister))
         {

@@ -42,7 +42,7 @@ public sealed class SavePersonAddresses(IpAccessRegistration registration,
       string person = input.Addresses.Person?.Trim() ?? "";
 
       // Without a person the set is the subject, so even that refusal is audited.
-      AuditSubject subject = person.Length > 0 ? AuditSubject.Of("PersonAddresses", person) : AuditSubject.OfSet("PersonAddresses");
+      AuditSubject subject = person.Length > 0 ? AuditSubject.Of(IpAccessSubject.PersonAddresses, person) : AuditSubject.OfSet(IpAccessSubject.PersonAddresses);
 
       // Permission comes first, so a caller without it gets this refusal whatever the input holds.
       if (!currentUser.HasPermission(registration.MayAdminister))
