@@ -55,8 +55,8 @@ public sealed class RemovePersonAddresses
         // With no person the audit names the set of people's addresses, since there is no key to
         // name.
         var subject = person.Length > 0
-            ? AuditSubject.Of(nameof(PersonAddresses), person)
-            : AuditSubject.OfSet(nameof(PersonAddresses));
+            ? AuditSubject.Of(IpAccessSubject.PersonAddresses, person)
+            : AuditSubject.OfSet(IpAccessSubject.PersonAddresses);
 
         if (!_currentUser.HasPermission(_registration.MayAdminister))
         {
